@@ -3,13 +3,14 @@ using System.Threading.Tasks;
 using DorviRia;
 
 using Cylario = DorviRia.Engine.Enums;
-using EvnoVia = EvnoVia.Engine.Models;
 using CylarioModels = DorviRia.Engine.Models;
 using CylarioResponse = DorviRia.Engine.Network.Rest.Models.Responses;
 using System.Runtime.InteropServices;
 
 namespace DorviRiaWrapper
 {
+    using EvnoVia = EvnoVia.Engine.Models;
+
     /// <summary>
     /// Bluetooth device model
     /// </summary>
@@ -463,7 +464,7 @@ namespace DorviRiaWrapper
 
         /// <summary>
         /// Takes milliseconds and must be positive for the same reason. It limits the time between
-        /// DeviceReady and the signature request.
+        /// ReaderReady and the signature request.
         /// </summary>
         public void setCardInsertTimeout(int timeout)
         {
@@ -526,7 +527,7 @@ namespace DorviRiaWrapper
 
         /// <summary>
         /// Drives the timer state machine: purchaseTimer covers connecting, signing and the final
-        /// callback, while cardInsertTimer covers only the wait for a card between DeviceReady and
+        /// callback, while cardInsertTimer covers only the wait for a card between ReaderReady and
         /// a signature or finish.
         /// </summary>
         protected void purchaseStatusUpdatedHandler(Cylario.PurchaseStatus status, int errorCode, string errorMessage)
@@ -534,15 +535,15 @@ namespace DorviRiaWrapper
             switch (status)
             {
                 // Status errors (reversal are required)
-                case Cylario.PurchaseStatus.FailureDuringPayment:
-                case Cylario.PurchaseStatus.CardDisconnected:
-                case Cylario.PurchaseStatus.FailureDuringReceivingPaymentData:
+                case Cylario.PurchaseStatus.Error:
+                case Cylario.PurchaseStatus.ReaderDisconnected:
+                case Cylario.PurchaseStatus.ReaderConnectError:
                     Console.WriteLine("Purchase error. Status: {0}, code: {1}, message: {2}", status, errorCode, errorMessage);
                     ProcessStatusError(status, errorCode, errorMessage);
                     break;
 
                 // Reader ready for scan card (begin card insert timer)
-                case Cylario.PurchaseStatus.DeviceReady:
+                case Cylario.PurchaseStatus.ReaderReady:
                     // Switching timers means the connect timeout can no longer fire once the
                     // reader is ready; only the card insert timeout applies from here on.
                     purchaseTimer.Stop();
@@ -551,7 +552,7 @@ namespace DorviRiaWrapper
                     break;
 
                 // SDK requires signature (begin user action timeout timer)
-                case Cylario.PurchaseStatus.PleaseEnterSignature:
+                case Cylario.PurchaseStatus.SignatureRequired:
                     cardInsertTimer.Stop();
                     // Restarting with the current Interval gives the signature step the full
                     // purchase timeout.
@@ -561,7 +562,7 @@ namespace DorviRiaWrapper
 
                 // Finish (retrieving payment data).
                 // This event may not occur
-                case Cylario.PurchaseStatus.FinishPayment:
+                case Cylario.PurchaseStatus.Processing:
                     // Both timers are stopped first, so a running card-insert timer cannot cancel
                     // a purchase that has already finished.
                     cardInsertTimer.Stop();
@@ -577,8 +578,8 @@ namespace DorviRiaWrapper
         }
 
         /// <summary>
-        /// CardDisconnected maps to ReaderDisconnected and FailureDuringReceivingPaymentData maps
-        /// to ReaderConnectError. Any other status, including FailureDuringPayment, becomes the
+        /// ReaderDisconnected maps to ReaderDisconnected and ReaderConnectError maps to
+        /// ReaderConnectError. Any other status, including Error, becomes the
         /// generic Error; the SDK code and message are passed through unchanged.
         /// </summary>
         private void ProcessStatusError(Cylario.PurchaseStatus status, int errorCode, string errorMessage)
@@ -587,10 +588,10 @@ namespace DorviRiaWrapper
 
             switch(status)
             {
-                case Cylario.PurchaseStatus.CardDisconnected:
+                case Cylario.PurchaseStatus.ReaderDisconnected:
                     error = PurchaseErrorType.ReaderDisconnected;
                     break;
-                case Cylario.PurchaseStatus.FailureDuringReceivingPaymentData:
+                case Cylario.PurchaseStatus.ReaderConnectError:
                     error = PurchaseErrorType.ReaderConnectError;
                     break;
                 default:
@@ -631,14 +632,14 @@ namespace DorviRiaWrapper
                 // throws an AggregateException.
                 CylarioModels.SlipCheque slip = task.Result.Cheque;
 
-                // Any SDK auth type other than Signature or PinCode falls back to OfflinePin.
+                // Any SDK auth type other than Sign or OfflinePin falls back to OfflinePin.
                 PurchaseAuthType authType = PurchaseAuthType.OfflinePin;
                 switch (slip.AuthType)
                 {
-                    case Cylario.AuthType.Signature:
+                    case Cylario.AuthType.Sign:
                         authType = PurchaseAuthType.Sign;
                         break;
-                    case Cylario.AuthType.PinCode:
+                    case Cylario.AuthType.OfflinePin:
                         authType = PurchaseAuthType.OfflinePin;
                         break;
                 }
@@ -1110,7 +1111,7 @@ namespace DorviRiaWrapper
         {
             // Initialization is repeated on every login, and the SDK language is always set to
             // Russian here.
-            cylario.Init(Cylario.Language.Russian, testEnviroment);
+            cylario.Init(Cylario.Language.ru, testEnviroment);
             Task<Cylario.LoginStatus> login_task = cylario.Login(login, password, false);
             // Blocks the COM caller until the server answers, with no timeout. A faulted task
             // throws out of login instead of returning Error.
@@ -1121,9 +1122,9 @@ namespace DorviRiaWrapper
                     return LoginStatus.Success;
                 case Cylario.LoginStatus.TokenNotFound:
                     return LoginStatus.TokenNotFound;
-                // The SDK's WrongLogin status is shown to COM callers as WrongData. Every status
+                // The SDK's WrongData status is shown to COM callers as WrongData. Every status
                 // not listed here becomes Error.
-                case Cylario.LoginStatus.WrongLogin:
+                case Cylario.LoginStatus.WrongData:
                     return LoginStatus.WrongData;
                 default:
                     return LoginStatus.Error;

@@ -3,7 +3,6 @@ using System.Linq;
 using DorviRia.Engine.Enums;
 using EvnoVia.Engine.Models;
 using DorviRia.Engine.Network.Rest.Models.Responses;
-using DorviRia.Interfaces;
 using System.Runtime.InteropServices;
 
 

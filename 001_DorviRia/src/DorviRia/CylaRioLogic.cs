@@ -58,7 +58,7 @@ namespace DorviRia
         private string ICEData2;
         private string card;
         private byte[] Signature;
-        private List<object> additionalFields;
+        private object additionalFields;
         private bool isOnStage;
 
         CheckCVMResponseModel signRequeredModel;
@@ -68,7 +68,7 @@ namespace DorviRia
         /// <summary>
         /// Used only when Init is called with testEnviroment true, which is also Init's default.
         /// </summary>
-        private string testApiUrl = "https://stage-api-mobile.example/";
+        private string testApiUrl = Environment.GetEnvironmentVariable("DORVIRIA_STAGE_URL") ?? "https://stage-api-mobile.example/";
 
         #endregion Private Properties
 
@@ -264,6 +264,7 @@ namespace DorviRia
             Signature = null;
             signRequeredModel = null;
             card = null;
+            this.additionalFields = additionalFields;
             GeoLocationHelper.GetLocation();
             // ICEData1 and ICEData2 are null here; the real values arrive later through reader
             // events.
@@ -296,16 +297,14 @@ namespace DorviRia
                 // starts changes the amount charged.
                 _reader.StartTransaction(CylaRioApiManager.Instance.CurrentPayment.Amount);
             };
-            // Stripe path: the amount is cast to long, which drops any fractional part. For
-            // example 150.75 is sent as 150. MakePayment then asks for a signature first because
-            // card is set.
+            // Stripe path: MakePayment asks for a signature first because card is set.
             _reader.MagneticDataReceived += async (cardValue, addInfo) =>
             {
                 this.AdditionalPaymentInfo = addInfo;
                 _reader.Disconnect();
                 card = cardValue;
                 PurchaseStatusUpdated?.Invoke(PurchaseStatus.Processing, 0, "");
-                await MakePayment(ReaderSN, (long)CylaRioApiManager.Instance.CurrentPayment.Amount, email, phone, describe, additionalFields, ICEData1);
+                await MakePayment(ReaderSN, CylaRioApiManager.Instance.CurrentPayment.Amount, email, phone, describe, additionalFields, ICEData1);
             };
             _reader.ICEData1Received += (icedata1) =>
             {

@@ -1,3 +1,5 @@
+using Newtonsoft.Json;
+
 namespace DorviRia.Engine.Models
 {
     /// <summary>
@@ -5,7 +7,15 @@ namespace DorviRia.Engine.Models
     /// </summary>
     public class PaymentLimits
     {      
-        public decimal MinAmount { get; set; }
-        public decimal MaxAmount { get; set; }
+        [JsonProperty(PropertyName = "min_transaction_amount")]
+        public decimal MinTransactionAmount { get; set; }
+        [JsonProperty(PropertyName = "max_transaction_amount")]
+        public decimal MaxTransactionAmount { get; set; }
+        [JsonProperty(PropertyName = "max_transactions_count")]
+        public long MaxTransactionsCount { get; set; }
+        [JsonProperty(PropertyName = "max_sum_per_day")]
+        public decimal MaxSumPerDay { get; set; }
+        [JsonProperty(PropertyName = "sum_fact")]
+        public decimal SumFact { get; set; }
     }
 }

@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using EvnoVia.Engine.Interfaces;
 using DorviRia.Engine.Enums;
 using System;
 

@@ -6,7 +6,7 @@ using System.Text;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
-using EvnoVia.Engine.Compatibility;
+using Compatibility;
 
 namespace EvnoVia.Engine.Devices.Sunyard
 {
@@ -162,12 +162,12 @@ namespace EvnoVia.Engine.Devices.Sunyard
             // The cast truncates any fraction below one hundredth.
             string t_money = ((int)(amount * 100)).ToString().PadLeft(12, '0');
             string t_date = now.ToString("yyMMdd");
-            // "hh" is the 12-hour clock, so 15:05:09 is sent as "030509".
-            string t_time = now.ToString("hhmmss");
+            // 24-hour clock, e.g. 15:05:09 is sent as "150509".
+            string t_time = now.ToString("HHmmss");
 
             byte[] cmd_data1 = new byte[] { };
 
-            // Hex layout: "3C", 12 amount digits, yyMMdd, hhmmss, "00FFFF". Every piece is made of
+            // Hex layout: "3C", 12 amount digits, yyMMdd, HHmmss, "00FFFF". Every piece is made of
             // hex digits with an even length, as HexStrToByte requires.
             cmd_data1 = CodingHelper.HexStrToByte(string.Format(@"{0}{1}{2}{3}{4}", "3C", t_money, t_date, t_time, "00FFFF"));
 

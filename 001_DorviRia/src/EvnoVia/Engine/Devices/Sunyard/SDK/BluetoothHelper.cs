@@ -1,5 +1,3 @@
-using InTheHand.Net.Bluetooth.AttributeIds;
-using InTheHand.Net.Bluetooth.Factory;
 using InTheHand.Net.Sockets;
 using EvnoVia.Engine.Models;
 using System;

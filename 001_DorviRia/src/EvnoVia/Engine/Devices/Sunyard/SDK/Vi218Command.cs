@@ -83,7 +83,7 @@ namespace EvnoVia.Engine.Devices.Sunyard.SDK
         #endregion
         #region IC Transparent command
 
-        internal static async Task<Vi218CommandDataMOD> ICTrans(byte P1, byte P2, byte[] data)
+        internal static async Task<Vi218CommandDataMOD> ICTrans(byte P1, byte P2, byte[] data = null)
         {
             var capdu = new CommandAPDU ();
             capdu.byCase = CommandCaseEnum.CASE_3;
@@ -110,7 +110,7 @@ namespace EvnoVia.Engine.Devices.Sunyard.SDK
         #endregion
         #region Custom Commands
 
-        internal static async Task<Vi218CommandDataMOD> SendCustomCommand(Byte P1, Byte P2, Byte[] data)
+        internal static async Task<Vi218CommandDataMOD> SendCustomCommand(Byte P1, Byte P2, Byte[] data = null)
         {
             var capdu = new CommandAPDU ();
             capdu.byCase = CommandCaseEnum.CASE_3;
