@@ -93,9 +93,13 @@ class PaymentService(IConfigurationSection account)
 
     JsonObject Login(JsonObject request)
     {
+        // A login with credentials is checked by them; one without (LoginWithToken) by its token.
+        string login = (string)request["login"];
         string applicationToken = (string)request["application_token"];
-        bool byPassword = (string)request["login"] == account["Login"] && (string)request["password"] == account["Password"];
-        if (!byPassword && !(applicationToken != null && tokens.Contains(applicationToken)))
+        bool accepted = login != null
+            ? login == account["Login"] && (string)request["password"] == account["Password"]
+            : applicationToken != null && tokens.Contains(applicationToken);
+        if (!accepted)
         {
             return Error(1, "Wrong login or password");
         }
