@@ -22,8 +22,8 @@ namespace DorviRia.Tests
             {
                 (CommandCaseEnum.CASE_1, "7E41CB01"),
                 (CommandCaseEnum.CASE_2, "7E41CB010010"),
-                (CommandCaseEnum.CASE_3, "7E41CB01000301020" + "3"),
-                (CommandCaseEnum.CASE_4, "7E41CB010003010203" + "0010"),
+                (CommandCaseEnum.CASE_3, "7E41CB010003010203"),
+                (CommandCaseEnum.CASE_4, "7E41CB0100030102030010"),
             };
             foreach (var (apduCase, hex) in expected)
             {
@@ -38,7 +38,7 @@ namespace DorviRia.Tests
                 Assert.Equal((apduCase, (byte)0xCB, (byte)0x01), (unpacked.byCase, unpacked.byP1, unpacked.byP2));
             }
             Assert.Null(APDUHelper.PackCommandAPDU(new CommandAPDU { byCase = (CommandCaseEnum)9 }));
-            Assert.Equal(new byte[] { 1, 2, 3 }, APDUHelper.UnpackCommandAPDU(CodingHelper.HexStrToByte("7E41CB010003010203" + "0010")).strData.Take(3));
+            Assert.Equal(new byte[] { 1, 2, 3 }, APDUHelper.UnpackCommandAPDU(CodingHelper.HexStrToByte("7E41CB0100030102030010")).strData.Take(3));
         }
 
         [Fact]
