@@ -401,12 +401,6 @@ namespace DorviRiaWrapper
             this.email = email;
             this.phone = phone;
 
-            // These subscriptions stay on the shared CylaRioLogic instance until disconnectCallback
-            // removes them; a purchase that never reaches onSuccess or onError keeps receiving
-            // status events meant for later purchases.
-            cylario.PurchaseStatusUpdated += purchaseStatusUpdatedHandler;
-            cylario.PaymentDataReceived += paymentDataReceived;
-
             // Registered in the constructor, before any caller can subscribe, so cleanup runs
             // ahead of the caller's own success and error handlers.
             onSuccess += new PurchaseSuccessHandler((transactionId) =>
@@ -479,6 +473,12 @@ namespace DorviRiaWrapper
             // Set before any timer starts, so a second call throws even if the first purchase has
             // already failed or finished; a Purchase object runs at most one purchase.
             started = true;
+
+            // Subscribed only once the purchase starts, so a purchase that is created but never
+            // started receives no status events meant for other purchases. disconnectCallback
+            // removes them again.
+            cylario.PurchaseStatusUpdated += purchaseStatusUpdatedHandler;
+            cylario.PaymentDataReceived += paymentDataReceived;
 
             // Begin timer before call of Purchase method because bluetooth card reader
             // may be disconnected after failure device discovery
@@ -615,21 +615,21 @@ namespace DorviRiaWrapper
             Task<CylarioResponse.SlipResponseModel> task = cylario.GetSlipCheque(payment.TransactionId);
             int timeout = (int)purchaseTimer.Interval;
             // With the default 30000 ms, a slip that is not ready within 30 s is treated as
-            // failed, even though the payment itself succeeded.
-            task.Wait(timeout);
+            // failed, even though the payment itself succeeded. WaitAny does not throw for a
+            // faulted task.
+            Task.WaitAny(new Task[] { task }, timeout);
 
-            if (!task.IsCompleted)
+            // A failed slip request, faulted or answered without a cheque, counts as no slip too.
+            if (task.Status != TaskStatus.RanToCompletion || task.Result.Cheque == null)
             {
-                Console.WriteLine("Transaction #{0} get slip cheque timeout", payment.TransactionId);
+                Console.WriteLine("Transaction #{0} get slip cheque {1}", payment.TransactionId, task.IsCompleted ? "error" : "timeout");
                 // The payment was taken but has no slip to show, so it is reversed and reported as
                 // a Reversal error rather than a success.
                 cylario.DoReversal(payment.TransactionId);
-                onError(PurchaseErrorType.Reversal, 0, "Get slip cheque timeout");
+                onError(PurchaseErrorType.Reversal, 0, task.IsCompleted ? "Get slip cheque error" : "Get slip cheque timeout");
             }
             else
             {
-                // If the slip task faulted, it still counts as completed, and reading Result here
-                // throws an AggregateException.
                 CylarioModels.SlipCheque slip = task.Result.Cheque;
 
                 // Any SDK auth type other than Sign or OfflinePin falls back to OfflinePin.

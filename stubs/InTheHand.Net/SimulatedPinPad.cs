@@ -3,7 +3,11 @@
 //
 // Readers in range: PINPAD_DEVICES, "address=name" pairs split by ';' (unset: one reader).
 // The card it is given, read when a connection opens: PINPAD_CARD = chip (default), chip-sign,
-// stripe, timeout (reply code 146) or none (no reply to EMV step 1 until the connection closes).
+// stripe, timeout (reply code 146), none (no reply to EMV step 1 until the connection closes) or
+// drop (the reader drops the link at EMV step 1).
+// The link, read when a connection opens: PINPAD_PACKET, the most bytes one read returns (unset:
+// a whole reply); PINPAD_BUSY, how many times the reader answers each command with the busy reply
+// CC FF before it carries it out (unset: 0). Replies come in after the read has started waiting.
 //
 // Card data form shared with the payment service stand-in (stubs/ApiServer/Program.cs):
 // ASCII text "<type>;<pan>;<cvm>", type "chip" or "stripe", cvm "pin" or "sign".
@@ -40,12 +44,18 @@ namespace InTheHand.Net
         readonly Random random = new Random();
         readonly string card;
         readonly string serial;
+        readonly int packet;
+        readonly int busy;
+        int busyReplies;
+        bool authenticated;
         byte[] transactionData = new byte[0];
 
         internal SimulatedPinPad(BluetoothAddress address, string card)
         {
             this.card = string.IsNullOrEmpty(card) ? "chip" : card;
             serial = (address.Value % 100000000).ToString("D8");
+            packet = int.TryParse(Environment.GetEnvironmentVariable("PINPAD_PACKET"), out int size) ? size : int.MaxValue;
+            int.TryParse(Environment.GetEnvironmentVariable("PINPAD_BUSY"), out busy);
         }
 
         internal bool Closed { get; private set; }
@@ -76,7 +86,13 @@ namespace InTheHand.Net
             }
             if (cla == 0x80 && ins == 0x13)
             {
+                authenticated = true;
                 return Ok;
+            }
+            if (!authenticated)
+            {
+                // Security status not satisfied: every other command waits for the authentication.
+                return new byte[] { 0x69, 0x82 };
             }
             if (cla == 0x7E && ins == 0x44 && p1 == 0x02 && p2 == 0x01)
             {
@@ -100,6 +116,10 @@ namespace InTheHand.Net
             switch (card)
             {
                 case "none":
+                    return null;
+                case "drop":
+                    Closed = true;
+                    replyArrived.Release();
                     return null;
                 case "timeout":
                     return new byte[] { 146 }.Concat(Ok).ToArray();
@@ -153,7 +173,9 @@ namespace InTheHand.Net
                     {
                         break;
                     }
-                    byte[] reply = Answer(fromHost.GetRange(4, length).ToArray());
+                    bool answerBusy = busyReplies < busy;
+                    busyReplies = answerBusy ? busyReplies + 1 : 0;
+                    byte[] reply = answerBusy ? new byte[] { 0xCC, 0xFF } : Answer(fromHost.GetRange(4, length).ToArray());
                     fromHost.RemoveRange(0, length + 6);
                     if (reply != null)
                     {
@@ -177,13 +199,14 @@ namespace InTheHand.Net
         /// </summary>
         public override async Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken)
         {
+            await Task.Yield();
             while (true)
             {
                 lock (sync)
                 {
                     if (toHost.Count > 0)
                     {
-                        int taken = Math.Min(count, toHost.Count);
+                        int taken = Math.Min(Math.Min(count, toHost.Count), packet);
                         toHost.CopyTo(0, buffer, offset, taken);
                         toHost.RemoveRange(0, taken);
                         return taken;

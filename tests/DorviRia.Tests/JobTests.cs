@@ -110,6 +110,14 @@ namespace DorviRia.Tests
             Assert.Equal(SdkLoginStatus.Success, await logic.Login(Login, Password, true));
             Assert.Equal(SdkLoginStatus.Success, await logic.LoginWithToken());
             Assert.Equal("Test Shop LLC", logic.ClientName);
+
+            var com = new ComCylaRioLogic();
+            var events = new List<string>();
+            com.LoginResultReceived += (status, code, message) => events.Add("login " + status);
+            com.PurchaseStatusUpdated += (status, code, message) => events.Add("purchase " + status);
+            Assert.Equal(SdkLoginStatus.Success, com.LoginWithToken());
+            Assert.Equal(PurchaseStatus.Error, com.Purchase(null, 10, "", "", ""));
+            Assert.Equal(new[] { "login Success", "purchase Error" }, events);
         }
 
         [Fact]
@@ -143,9 +151,16 @@ namespace DorviRia.Tests
             var statuses = new List<PurchaseStatus>();
             Action<PurchaseStatus, int, string> handler = (status, code, message) => statuses.Add(status);
             logic.PurchaseStatusUpdated += handler;
-            IPurchase purchase = CreatePurchase(new CylaRio(), 42.5f);
+            var cylaRio = new CylaRio();
+            // A purchase that is created but never started hears nothing of the one that runs.
+            var staleEvents = new List<string>();
+            IPurchase stale = CreatePurchase(cylaRio, 10f);
+            stale.onReaderReady += () => staleEvents.Add("ready");
+            stale.onSuccess += id => staleEvents.Add("paid");
+            IPurchase purchase = CreatePurchase(cylaRio, 42.5f);
             var (outcome, events) = await Run(purchase);
             logic.PurchaseStatusUpdated -= handler;
+            Assert.Empty(staleEvents);
 
             IPaymentInfo info = purchase.getPaymentInfo();
             Assert.Equal("paid " + info.getTransactionId(), outcome);
@@ -155,6 +170,41 @@ namespace DorviRia.Tests
             Assert.Equal((info.getTransactionId(), "wrapper", "Cashier 1"), (info.getSlipId(), info.getDescription(), info.getOperatorName()));
             Assert.Matches("^[0-9]{6}$", info.getAuthCode());
             Assert.Matches("^[0-9]{12}$", info.getRrn());
+        }
+
+        [Theory]
+        [InlineData("PINPAD_PACKET", "3")]
+        [InlineData("PINPAD_BUSY", "2")]
+        public async Task ChipPurchase_PaysWhenTheReaderSendsItsRepliesInPiecesOrAnswersBusyFirst(string setting, string value)
+        {
+            Environment.SetEnvironmentVariable(setting, value);
+            try
+            {
+                Assert.Equal(16.5f, (await PayByChip(16.5m)).Amount);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable(setting, null);
+            }
+        }
+
+        [Fact]
+        public async Task WrapperPurchase_WhoseSlipCannotBeFetched_IsReversedAndReported()
+        {
+            Prepare("chip");
+            var manager = EvnoVia.Engine.Network.CylaRioApiManager.Instance;
+            string address = manager.BaseAddress;
+            Action<PaymentResponseModel> serviceGone = payment => manager.BaseAddress = "http://127.0.0.1:1/";
+            logic.PaymentDataReceived += serviceGone;
+            try
+            {
+                Assert.Equal("Reversal: Get slip cheque error", (await Run(CreatePurchase(new CylaRio(), 10f))).outcome);
+            }
+            finally
+            {
+                logic.PaymentDataReceived -= serviceGone;
+                manager.BaseAddress = address;
+            }
         }
 
         [Fact]

@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using Compatibility;
 using EvnoVia.Engine.Devices.Sunyard;
 using EvnoVia.Engine.Devices.Sunyard.SDK;
+using DorviRia.Engine.Enums;
 using EvnoVia.Engine.Enums;
 using Xunit;
 using static DorviRia.Tests.ServiceFixture;
@@ -109,6 +110,19 @@ namespace DorviRia.Tests
             await reader.Disconnect();
 
             Assert.Contains(sent, new[] { before, after }.Select(time => "3C000000001234" + time.ToString("yyMMddHHmmss")));
+        }
+
+        [Fact]
+        public async Task ReaderLink_ConnectingTwiceKeepsItAndADroppedLinkIsReplacedForTheNextPurchase()
+        {
+            Assert.True(await BluetoothHelper.ConnectDevice(Reader));
+            Assert.True(await BluetoothHelper.ConnectDevice(Reader));
+            BluetoothHelper.DisconnectDevice();
+
+            Prepare("drop");
+            Assert.Equal(PurchaseStatus.ReaderConnectError, await CylaRioLogic.Instance.Purchase(Reader, 10, "", "", "").WaitAsync(Timeout));
+            Prepare("chip");
+            Assert.Equal(PurchaseStatus.Success, await CylaRioLogic.Instance.Purchase(Reader, 10, "", "", "").WaitAsync(Timeout));
         }
 
         [Fact]

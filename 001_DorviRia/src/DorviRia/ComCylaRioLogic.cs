@@ -104,10 +104,12 @@ namespace DorviRia
                 ReversalResultReceived(status);
         }
 
-        public LoginStatus Login(string login, string password, bool savePassword)
+        /// <summary>
+        /// Forwarders are attached on the first Login or LoginWithToken only, so events fired
+        /// before that call never reach COM clients.
+        /// </summary>
+        private void InitializeEvents()
         {
-            // Forwarders are attached on the first Login only, so events fired before that call
-            // never reach COM clients.
             if (!eventsInitialized)
             {
                 eventsInitialized = true;
@@ -116,6 +118,11 @@ namespace DorviRia
                 standardLogic.ReversalResultReceived += COMReversalResultReceived;
                 standardLogic.PaymentDataReceived += (COMPaymentDataReceived);
             }
+        }
+
+        public LoginStatus Login(string login, string password, bool savePassword)
+        {
+            InitializeEvents();
 
             // Blocks until the login task finishes and returns its status.
             return standardLogic.Login(login, password, savePassword).Result;
@@ -135,6 +142,7 @@ namespace DorviRia
 
         public LoginStatus LoginWithToken()
         {
+            InitializeEvents();
             return standardLogic.LoginWithToken().Result;
         }
 

@@ -208,8 +208,6 @@ namespace DorviRia
         /// <summary>
         /// Validates input, resets per-purchase state, connects the reader, then waits for the
         /// first terminal status. The chip or stripe payment itself is started from reader events.
-        /// PurchaseStatusUpdated is invoked directly in the validation branches, so a subscriber
-        /// must exist or those branches throw.
         /// </summary>
         public async Task<PurchaseStatus> Purchase(BluetoothDeviceModel readerId, decimal amount, string describe, string email, string phone, object additionalFields = null)
         {
@@ -219,7 +217,7 @@ namespace DorviRia
             bool isPhone = ulong.TryParse(phone, out phoneS);
             if (readerId == null)
             {
-                PurchaseStatusUpdated(PurchaseStatus.Error, 0, resLoader.GetString("strChooseReader"));
+                PurchaseStatusUpdated?.Invoke(PurchaseStatus.Error, 0, resLoader.GetString("strChooseReader"));
                 return PurchaseStatus.Error;
             }
 
@@ -227,24 +225,24 @@ namespace DorviRia
             // Purchase is called.
             if (amount > MaxPaymentAmount)
             {
-                PurchaseStatusUpdated(PurchaseStatus.Error, 0, resLoader.GetString("strSumMustBeNotMore") + MaxPaymentAmount);
+                PurchaseStatusUpdated?.Invoke(PurchaseStatus.Error, 0, resLoader.GetString("strSumMustBeNotMore") + MaxPaymentAmount);
                 return PurchaseStatus.Error;
             }
             if (amount < MinPaymentAmount)
             {
-                PurchaseStatusUpdated(PurchaseStatus.Error, 0, resLoader.GetString("strSumMustBeNotLess") + MinPaymentAmount);
+                PurchaseStatusUpdated?.Invoke(PurchaseStatus.Error, 0, resLoader.GetString("strSumMustBeNotLess") + MinPaymentAmount);
                 return PurchaseStatus.Error;
             }
             if (!String.IsNullOrEmpty(phone))
             {
                 if (phone.Length < 10)
                 {
-                    PurchaseStatusUpdated(PurchaseStatus.Error, 0, resLoader.GetString("strUncorrectPhone"));
+                    PurchaseStatusUpdated?.Invoke(PurchaseStatus.Error, 0, resLoader.GetString("strUncorrectPhone"));
                     return PurchaseStatus.Error;
                 }
                 else if (!isPhone)
                 {
-                    PurchaseStatusUpdated(PurchaseStatus.Error, 0, resLoader.GetString("strUncorrectPhone"));
+                    PurchaseStatusUpdated?.Invoke(PurchaseStatus.Error, 0, resLoader.GetString("strUncorrectPhone"));
                     return PurchaseStatus.Error;
                 }
             }
@@ -252,7 +250,7 @@ namespace DorviRia
             {
                 if (!StringUtils.IsEmail(email))
                 {
-                    PurchaseStatusUpdated(PurchaseStatus.Error, 0, resLoader.GetString("strUncorrectMail"));
+                    PurchaseStatusUpdated?.Invoke(PurchaseStatus.Error, 0, resLoader.GetString("strUncorrectMail"));
                     return PurchaseStatus.Error;
                 }
             }
@@ -320,7 +318,7 @@ namespace DorviRia
             };
             _reader.ErrorOccured += (error) =>
             {
-                PurchaseStatusUpdated(PurchaseStatus.Error, 0, error);
+                PurchaseStatusUpdated?.Invoke(PurchaseStatus.Error, 0, error);
             };
             FinalizedPurchase = new TaskCompletionSource<PurchaseStatus>();
             // Subscribed only after the reader handlers are attached, so statuses raised during
@@ -412,7 +410,7 @@ namespace DorviRia
         {
             if (signature == null)
             {
-                PurchaseStatusUpdated(PurchaseStatus.Error, 0, resLoader.GetString("strYouMustSign"));
+                PurchaseStatusUpdated?.Invoke(PurchaseStatus.Error, 0, resLoader.GetString("strYouMustSign"));
                 return PurchaseStatus.Error;
             }
             Signature = signature;
@@ -486,7 +484,7 @@ namespace DorviRia
                         }
                         else
                         {
-                            PurchaseStatusUpdated(PurchaseStatus.Error, magneticPaymentData.ErrorCode, magneticPaymentData.ErrorDescription + " (код: " + magneticPaymentData.ResponseCode + ")");
+                            PurchaseStatusUpdated?.Invoke(PurchaseStatus.Error, magneticPaymentData.ErrorCode, magneticPaymentData.ErrorDescription + " (код: " + magneticPaymentData.ResponseCode + ")");
                             return PurchaseStatus.Error;
                         }
                     }
@@ -501,7 +499,7 @@ namespace DorviRia
                         }
                         else
                         {
-                            PurchaseStatusUpdated(PurchaseStatus.Error, chipPaymentData.ErrorCode, chipPaymentData.ErrorDescription + " (код: " + chipPaymentData.ResponseCode + ")");
+                            PurchaseStatusUpdated?.Invoke(PurchaseStatus.Error, chipPaymentData.ErrorCode, chipPaymentData.ErrorDescription + " (код: " + chipPaymentData.ResponseCode + ")");
                             return PurchaseStatus.Error;
                         }
                     }

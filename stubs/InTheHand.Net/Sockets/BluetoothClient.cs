@@ -18,10 +18,15 @@ namespace InTheHand.Net.Sockets
         }
 
         /// <summary>
-        /// Throws, as a socket does, when no reader with that address is in range.
+        /// Throws, as a socket does, when no reader with that address is in range, and when this
+        /// client has connected before: a client connects once.
         /// </summary>
         public void Connect(BluetoothEndPoint remoteEP)
         {
+            if (pinPad != null)
+            {
+                throw new SocketException((int)SocketError.IsConnected);
+            }
             if (!DiscoverDevices().Any(device => device.DeviceAddress.Equals(remoteEP.Address)))
             {
                 throw new SocketException((int)SocketError.HostUnreachable);

@@ -77,8 +77,8 @@ namespace EvnoVia.Engine.Network
 
             LoginResponse loginResponse = await SendPostAsync<LoginResponse>("login", loginRequest, GetCancellationToken());
 
-            // An empty access token leaves any token held from an earlier login in use.
-            if (loginResponse.AccessToken != "")
+            // An empty or absent access token leaves any token held from an earlier login in use.
+            if (!String.IsNullOrEmpty(loginResponse.AccessToken))
             {
                 token = loginResponse.AccessToken;
             }

@@ -87,7 +87,7 @@ namespace EvnoVia.Engine.Devices.Sunyard
         async Task GetSerial()
         {
             Vi218CommandDataMOD retObj = await Vi218Command.SendCustomCommand(0x02, 0x01);
-            if (retObj.RecvData[0] != 0xCC && retObj.RecvData[1] != 0xFF)
+            if (retObj.RecvData[0] != 0xCC || retObj.RecvData[1] != 0xFF)
             {
                 byte[] SNBytes = new byte[8];
                 Array.Copy(retObj.RecvData, SNBytes, SNBytes.Length);
@@ -108,12 +108,12 @@ namespace EvnoVia.Engine.Devices.Sunyard
         async Task GetAuth(byte[] random)
         {
             Vi218CommandDataMOD retObj = await Vi218Command.ExternAuth(random);
-            if (retObj.RecvData[0] != 0xCC && retObj.RecvData[1] != 0xFF)
+            if (retObj.RecvData[0] != 0xCC || retObj.RecvData[1] != 0xFF)
             {
                 return;
             }
 
-            GetAuth(random);
+            await GetAuth(random);
         }
 
         /// <summary>
@@ -123,7 +123,7 @@ namespace EvnoVia.Engine.Devices.Sunyard
         async Task<Vi218CommandDataMOD> GetRandom(byte[] RandomNum)
         {
             Vi218CommandDataMOD retObj = await Vi218Command.GetRandom();
-            if (retObj.RecvData[0] != 0xCC && retObj.RecvData[1] != 0xFF)
+            if (retObj.RecvData[0] != 0xCC || retObj.RecvData[1] != 0xFF)
             {
                 Array.Copy(retObj.Rapdu.strData, RandomNum, RandomNum.Length);
                 return retObj;
@@ -180,7 +180,7 @@ namespace EvnoVia.Engine.Devices.Sunyard
                     ErrorOccured(resourceLoader.GetString("strReaderDisconnected"));
                 return;
             }
-            if (retObj.RecvData[0] != 0xCC && retObj.RecvData[1] != 0xFF)
+            if (retObj.RecvData[0] != 0xCC || retObj.RecvData[1] != 0xFF)
             {
                 SunyardPaymentType paymentType = ParsePaymentTypeCode(retObj.RecvData[0]);
                 switch (paymentType)
@@ -262,7 +262,7 @@ namespace EvnoVia.Engine.Devices.Sunyard
             {
                 // Resets the EMVStep2 retry budget before repeating step 1 after a marker reply.
                 emvRetryCounter = 0;
-                EMVStep1(amount);
+                await EMVStep1(amount);
             }
         }
 
@@ -281,7 +281,7 @@ namespace EvnoVia.Engine.Devices.Sunyard
         internal async Task EMVStep2()
         {
             Vi218CommandDataMOD retObj = await Vi218Command.ICTrans(GetSupportedCards(), 0x01);
-            if (retObj.RecvData[0] != 0xCC && retObj.RecvData[1] != 0xFF)
+            if (retObj.RecvData[0] != 0xCC || retObj.RecvData[1] != 0xFF)
             {
                 if (retObj.RecvData.Length == 2 && retObj.RecvData[0] == 0x69 && retObj.RecvData[1] == 0x85)
                 {
@@ -301,11 +301,12 @@ namespace EvnoVia.Engine.Devices.Sunyard
 
                 byte[] pszRecvInfoBuf = retObj.RecvData;
                 // Skips 2 leading bytes and rounds the remaining length minus 2 up to a multiple
-                // of 8, e.g. a 20-byte reply gives 16.
+                // of 8, e.g. a 20-byte reply gives 16 and a 21-byte reply 24, the 17 data bytes
+                // padded with zeros.
                 var dataLength = ((pszRecvInfoBuf.Length - 2 - 2 + 7) / 8) * 8;
                 byte[] CData2 = new byte[dataLength];
 
-                Array.Copy(pszRecvInfoBuf, 2, CData2, 0, dataLength);
+                Array.Copy(pszRecvInfoBuf, 2, CData2, 0, Math.Max(pszRecvInfoBuf.Length - 2 - 2, 0));
                 string strCData2 = StringUtils.ToHexString(CData2);
 
                 if (ICEData2Received != null)
@@ -313,7 +314,7 @@ namespace EvnoVia.Engine.Devices.Sunyard
             }
             else
             {
-                EMVStep2();
+                await EMVStep2();
             }
         }
 

@@ -97,7 +97,7 @@ namespace EvnoVia.Engine.Devices.Sunyard.SDK
         {
             CommandAPDU pobjCAPDU = new CommandAPDU();
 
-            if (strAPDU.Length >= 4)
+            if (strAPDU.Length >= 4 && strAPDU.Length != 5)
             {
                 pobjCAPDU.byCLA = strAPDU[0];
                 pobjCAPDU.byINS = strAPDU[1];

@@ -84,6 +84,7 @@ namespace EvnoVia.Engine.Devices.Sunyard.SDK
             BluetoothEndPoint ep = new BluetoothEndPoint(blueAddr, serviceClass);
 
             cli.Connect(ep);
+            _connected = true;
 
             return true;
         }
@@ -104,14 +105,18 @@ namespace EvnoVia.Engine.Devices.Sunyard.SDK
             return true;
         }
 
+        /// <summary>
+        /// Also replaces a client whose link the reader has dropped, since a client connects once.
+        /// </summary>
         internal static void DisconnectDevice()
         {
-            if (cli.Connected)
+            if (_connected)
             {
                 cli.Dispose();
                 // A disposed client cannot be reused, so a fresh one is created for the next
                 // connect.
                 cli = new BluetoothClient();
+                _connected = false;
             }
         }
 
@@ -168,7 +173,7 @@ namespace EvnoVia.Engine.Devices.Sunyard.SDK
         {
             byte[] receive = new byte[4];
 
-            var count = await cli.GetStream().ReadAsync(receive, 0, receive.Length);
+            var count = await ReadFully(receive, receive.Length);
 
             if (count < 4)
             {
@@ -179,11 +184,23 @@ namespace EvnoVia.Engine.Devices.Sunyard.SDK
             // dropped, e.g. a length of 10 reads 12 and returns 10.
             int length = receive[2] + receive[3] * 256;
             receive = new byte[length + 2];
-            // A single read may return fewer bytes than requested; the rest of the buffer stays
-            // zero.
-            var count1 = await cli.GetStream().ReadAsync(receive, 0, length + 2);
+            var count1 = await ReadFully(receive, length + 2);
 
             return receive.Take<byte>(receive.Length - 2).ToArray<byte>();
+        }
+
+        /// <summary>
+        /// A frame may arrive in several pieces, so reads go on until count bytes are in or the
+        /// link closes; returns how many were read.
+        /// </summary>
+        static async Task<int> ReadFully(byte[] buffer, int count)
+        {
+            int total = 0, read;
+            while (total < count && (read = await cli.GetStream().ReadAsync(buffer, total, count - total)) > 0)
+            {
+                total += read;
+            }
+            return total;
         }
 
         #endregion
