@@ -209,13 +209,13 @@ namespace DorviRia
         /// Validates input, resets per-purchase state, connects the reader, then waits for the
         /// first terminal status. The chip or stripe payment itself is started from reader events.
         /// </summary>
-        public async Task<PurchaseStatus> Purchase(BluetoothDeviceModel readerId, decimal amount, string describe, string email, string phone, object additionalFields = null)
+        public async Task<PurchaseStatus> Purchase(BluetoothDeviceModel reader, decimal amount, string describe, string email, string phone, object additionalFields = null)
         {
             ulong phoneS;
             // TryParse rejects signs, spaces and separators, so "+79001234567" fails. Ten or more
             // digits are required, for example "9001234567".
             bool isPhone = ulong.TryParse(phone, out phoneS);
-            if (readerId == null)
+            if (reader == null)
             {
                 PurchaseStatusUpdated?.Invoke(PurchaseStatus.Error, 0, resLoader.GetString("strChooseReader"));
                 return PurchaseStatus.Error;
@@ -274,7 +274,7 @@ namespace DorviRia
                 ICEData1 = ICEData1,
                 ICEData2 = ICEData2,
                 Phone = phone,
-                ReaderSerialNumb = readerId.Id,
+                ReaderSerialNumb = reader.Id,
                 Sign = ""
             };
 
@@ -326,7 +326,7 @@ namespace DorviRia
             PurchaseStatusUpdated += UpdateFinalizedPurchaseStatus;
             try
             {
-                await _reader.Connect(readerId);
+                await _reader.Connect(reader);
             }
             catch (Exception e)
             {
@@ -349,15 +349,15 @@ namespace DorviRia
         /// SignatureRequired counts as terminal, so Purchase returns it. The payment then goes on
         /// through ContinuePurchaseWithSignature, not through the original task.
         /// </summary>
-        private void UpdateFinalizedPurchaseStatus(PurchaseStatus arg1, int arg3, string arg4)
+        private void UpdateFinalizedPurchaseStatus(PurchaseStatus status, int errorCode, string errorMessage)
         {
-            if (arg1.Equals(PurchaseStatus.Error) ||
-                arg1.Equals(PurchaseStatus.ReaderConnectError) ||
-                arg1.Equals(PurchaseStatus.ReaderDisconnected) ||
-                arg1.Equals(PurchaseStatus.SignatureRequired) ||
-                arg1.Equals(PurchaseStatus.Success))
+            if (status.Equals(PurchaseStatus.Error) ||
+                status.Equals(PurchaseStatus.ReaderConnectError) ||
+                status.Equals(PurchaseStatus.ReaderDisconnected) ||
+                status.Equals(PurchaseStatus.SignatureRequired) ||
+                status.Equals(PurchaseStatus.Success))
             {
-                FinalizedPurchase.TrySetResult(arg1);
+                FinalizedPurchase.TrySetResult(status);
             }
         }
 
@@ -475,16 +475,16 @@ namespace DorviRia
                     }
                     else if (signRequeredModel.SignRequired)
                     {
-                        var magneticPaymentData = await CylaRioApiManager.Instance.PaymentPurchase(readerSn, amount, email, phone, description, additionalFields, iceData1, iceData2, Signature);
-                        if (magneticPaymentData.ErrorCode == 0)
+                        var signedPaymentData = await CylaRioApiManager.Instance.PaymentPurchase(readerSn, amount, email, phone, description, additionalFields, iceData1, iceData2, Signature);
+                        if (signedPaymentData.ErrorCode == 0)
                         {
                             PurchaseStatusUpdated?.Invoke(PurchaseStatus.Success, 0, "");
-                            PaymentDataReceived?.Invoke(magneticPaymentData);
+                            PaymentDataReceived?.Invoke(signedPaymentData);
                             return PurchaseStatus.Success;
                         }
                         else
                         {
-                            PurchaseStatusUpdated?.Invoke(PurchaseStatus.Error, magneticPaymentData.ErrorCode, magneticPaymentData.ErrorDescription + " (код: " + magneticPaymentData.ResponseCode + ")");
+                            PurchaseStatusUpdated?.Invoke(PurchaseStatus.Error, signedPaymentData.ErrorCode, signedPaymentData.ErrorDescription + " (код: " + signedPaymentData.ResponseCode + ")");
                             return PurchaseStatus.Error;
                         }
                     }

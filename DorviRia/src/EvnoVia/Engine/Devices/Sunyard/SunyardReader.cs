@@ -93,11 +93,11 @@ namespace EvnoVia.Engine.Devices.Sunyard
                 Array.Copy(retObj.RecvData, SNBytes, SNBytes.Length);
                 // The first 8 reply bytes are taken as decimal digit text, e.g. "00001234" parses
                 // to 1234, which the "x2" format turns into "4d2".
-                long P = long.Parse(Encoding.UTF8.GetString(SNBytes, 0, SNBytes.Length));
-                var hss = P.ToString("x2");
+                long serialNumber = long.Parse(Encoding.UTF8.GetString(SNBytes, 0, SNBytes.Length));
+                var serial = serialNumber.ToString("x2");
 
                 if (ReaderReady != null)
-                    ReaderReady(hss);
+                    ReaderReady(serial);
             }
             else
             {
@@ -227,15 +227,15 @@ namespace EvnoVia.Engine.Devices.Sunyard
                         // boundaries.
                         var trackParts = track.Split(new string[] { "1A" }, StringSplitOptions.None);
 
-                        byte[] t3 = StringToByteArray(trackParts[trackParts.Length - 1]);
-                        string t3S = Encoding.UTF8.GetString(t3, 0, t3.Length);
+                        byte[] thirdTrackBytes = StringToByteArray(trackParts[trackParts.Length - 1]);
+                        string thirdTrack = Encoding.UTF8.GetString(thirdTrackBytes, 0, thirdTrackBytes.Length);
 
                         // The first 4 bytes (8 hex characters) are dropped from the raw track
                         // string passed on.
                         track = track.Remove(0, 8);
 
                         if (MagneticDataReceived != null)
-                            MagneticDataReceived(track, t3S);
+                            MagneticDataReceived(track, thirdTrack);
 
                         break;
                     case SunyardPaymentType.OperationCanceled:
@@ -328,26 +328,26 @@ namespace EvnoVia.Engine.Devices.Sunyard
         /// </summary>
         internal async Task ShowMessage(string str)
         {
-            string RuStr = "АБВГДЕЁЖЗИЙКЛМНОПРСТУФХЦЧШЩЪЫЬЭЮЯ";
-            string ruStr = "абвгдеёжзийклмнопрстуфхцчшщъыьэюя";
+            string upperCaseLetters = "АБВГДЕЁЖЗИЙКЛМНОПРСТУФХЦЧШЩЪЫЬЭЮЯ";
+            string lowerCaseLetters = "абвгдеёжзийклмнопрстуфхцчшщъыьэюя";
 
             List<byte> formattedMessage = new List<byte>();
 
             for (int i = 0; i < str.Length; i++)
             {
-                int index1 = RuStr.IndexOf(str[i]);
-                if (index1 >= 0)
+                int upperIndex = upperCaseLetters.IndexOf(str[i]);
+                if (upperIndex >= 0)
                 {
                     formattedMessage.Add(0xA7);
-                    formattedMessage.Add((byte)(0xA1 + index1));
+                    formattedMessage.Add((byte)(0xA1 + upperIndex));
                 }
                 else
                 {
-                    int index2 = ruStr.IndexOf(str[i]);
-                    if (index2 >= 0)
+                    int lowerIndex = lowerCaseLetters.IndexOf(str[i]);
+                    if (lowerIndex >= 0)
                     {
                         formattedMessage.Add(0xA7);
-                        formattedMessage.Add((byte)(0xD1 + index2));
+                        formattedMessage.Add((byte)(0xD1 + lowerIndex));
                     }
                     else
                         formattedMessage.AddRange(Encoding.UTF8.GetBytes(new char[] { str[i] }));

@@ -24,7 +24,7 @@ namespace EvnoVia.Engine.Devices.Sunyard.SDK
         /// The standard Serial Port Profile service UUID, used as the RFCOMM service class when
         /// connecting.
         /// </summary>
-        static readonly Guid RfcommChatServiceUuid = Guid.Parse("00001101-0000-1000-8000-00805F9B34FB");
+        static readonly Guid SerialPortServiceUuid = Guid.Parse("00001101-0000-1000-8000-00805F9B34FB");
 
         static async Task<List<BluetoothDeviceModel>> FindDevicesNative()
         {
@@ -80,7 +80,7 @@ namespace EvnoVia.Engine.Devices.Sunyard.SDK
             if (_connected)
                 return true;
             var blueAddr = BluetoothAddress.Parse(info.Id);
-            Guid serviceClass = RfcommChatServiceUuid;
+            Guid serviceClass = SerialPortServiceUuid;
             BluetoothEndPoint ep = new BluetoothEndPoint(blueAddr, serviceClass);
 
             cli.Connect(ep);
