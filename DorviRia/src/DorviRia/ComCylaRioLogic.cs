@@ -116,7 +116,7 @@ namespace DorviRia
                 standardLogic.PurchaseStatusUpdated += COMPurchaseStatusUpdated;
                 standardLogic.LoginResultReceived += COMLoginResultReceived;
                 standardLogic.ReversalResultReceived += COMReversalResultReceived;
-                standardLogic.PaymentDataReceived += (COMPaymentDataReceived);
+                standardLogic.PaymentDataReceived += COMPaymentDataReceived;
             }
         }
 

@@ -212,8 +212,8 @@ namespace DorviRia
         public async Task<PurchaseStatus> Purchase(BluetoothDeviceModel reader, decimal amount, string describe, string email, string phone, object additionalFields = null)
         {
             ulong phoneS;
-            // TryParse rejects signs, spaces and separators, so "+79001234567" fails. Ten or more
-            // digits are required, for example "9001234567".
+            // TryParse takes a leading "+" but rejects spaces and separators, so "+79001234567"
+            // passes and "900-123-4567" fails. Ten or more characters are required.
             bool isPhone = ulong.TryParse(phone, out phoneS);
             if (reader == null)
             {
@@ -363,8 +363,7 @@ namespace DorviRia
 
         public async Task<bool> PushReceipt(bool fiscalMode, string transactionId, string printerSerialNumb)
         {
-            var data = await CylaRioApiManager.Instance.PushReceipt(fiscalMode, transactionId, printerSerialNumb);
-            return data;
+            return await CylaRioApiManager.Instance.PushReceipt(fiscalMode, transactionId, printerSerialNumb);
         }
 
         public async Task<Payments> GetPayments(DateTime dateFrom, DateTime dateTo)
@@ -377,8 +376,7 @@ namespace DorviRia
 
         public async Task<SlipResponseModel> GetSlipCheque(string paymentId)
         {
-            var data = await CylaRioApiManager.Instance.GetSlipCheque(paymentId);
-            return data;
+            return await CylaRioApiManager.Instance.GetSlipCheque(paymentId);
         }
 
         public async Task<Status> DoReversal(string paymentId)
@@ -398,8 +396,7 @@ namespace DorviRia
 
         public async Task<List<BluetoothDeviceModel>> GetAvailableDevices()
         {
-            List<BluetoothDeviceModel> res = await EvnoVia.Engine.Devices.Sunyard.SDK.BluetoothHelper.GetDeviceList();
-            return res;
+            return await EvnoVia.Engine.Devices.Sunyard.SDK.BluetoothHelper.GetDeviceList();
         }
 
         /// <summary>
@@ -429,9 +426,6 @@ namespace DorviRia
         private async Task<PurchaseStatus> MakePayment(string readerSn, decimal amount, string email, string phone, string description, object additionalFields, string iceData1 = null, string iceData2 = null)
         {
             PurchaseStatusUpdated?.Invoke(PurchaseStatus.Processing, 0, "");
-            PaymentResponseModel data = new PaymentResponseModel();
-            data.ErrorCode = -1;
-            data.ErrorDescription = "no data";
             if (card != null && Signature == null)
             {
                 PurchaseStatusUpdated?.Invoke(PurchaseStatus.SignatureRequired, 0, "");

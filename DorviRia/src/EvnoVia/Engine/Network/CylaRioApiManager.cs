@@ -92,11 +92,7 @@ namespace EvnoVia.Engine.Network
 
         internal async Task<UploadSignResponse> UploadSign(byte[] sign)
         {
-            UploadSignResponse uploadSignResponse = null;
-
-            uploadSignResponse = await UploadDataAsync<UploadSignResponse>("sign", sign, GetCancellationToken());
-
-            return uploadSignResponse;
+            return await UploadDataAsync<UploadSignResponse>("sign", sign, GetCancellationToken());
         }
 
         internal async Task<PaymentResponseModel> PaymentPurchase(string readerSn, decimal amount, string email, string phone, string description, object additionalFields, string iceData1 = null, string iceData2 = null, byte[] sign = null)
@@ -154,9 +150,7 @@ namespace EvnoVia.Engine.Network
                 DateTo = dateTo
             };
 
-            Payments list = await SendPostAsync<Payments>("payments", paymentInfoRequestModel, GetCancellationToken());
-
-            return list;
+            return await SendPostAsync<Payments>("payments", paymentInfoRequestModel, GetCancellationToken());
         }
 
         internal async Task<CheckCVMResponseModel> CheckCVM(string readerSn, string ICEData1, string ICEData2)
@@ -169,9 +163,7 @@ namespace EvnoVia.Engine.Network
                 SerialNumb = readerSn,
             };
 
-            var result = await SendPostAsync<CheckCVMResponseModel>("checkcvm", checkCVMRequestModel, GetCancellationToken());
-
-            return result;
+            return await SendPostAsync<CheckCVMResponseModel>("checkcvm", checkCVMRequestModel, GetCancellationToken());
         }
 
         internal async Task<bool> PaymentReversal(string paymentId)
@@ -198,9 +190,7 @@ namespace EvnoVia.Engine.Network
                 Id = paymentId
             };
 
-            var result = await SendPostAsync<SlipResponseModel>("getSlipCheque", slipRequestModel, GetCancellationToken());
-
-            return result;
+            return await SendPostAsync<SlipResponseModel>("getSlipCheque", slipRequestModel, GetCancellationToken());
         }
 
         internal async Task<bool> PushReceipt(bool fiscalMode, string transactionId, string printerSerialNumb)

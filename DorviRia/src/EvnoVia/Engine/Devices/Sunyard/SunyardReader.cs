@@ -165,11 +165,9 @@ namespace EvnoVia.Engine.Devices.Sunyard
             // 24-hour clock, e.g. 15:05:09 is sent as "150509".
             string t_time = now.ToString("HHmmss");
 
-            byte[] cmd_data1 = new byte[] { };
-
             // Hex layout: "3C", 12 amount digits, yyMMdd, HHmmss, "00FFFF". Every piece is made of
             // hex digits with an even length, as HexStrToByte requires.
-            cmd_data1 = CodingHelper.HexStrToByte(string.Format(@"{0}{1}{2}{3}{4}", "3C", t_money, t_date, t_time, "00FFFF"));
+            byte[] cmd_data1 = CodingHelper.HexStrToByte(string.Format(@"{0}{1}{2}{3}{4}", "3C", t_money, t_date, t_time, "00FFFF"));
 
             Vi218CommandDataMOD retObj = await Vi218Command.ICTrans(GetSupportedCards(), 0x00, cmd_data1);
             // A null reply means RecvData got fewer than 4 header bytes, which is reported as a
@@ -190,7 +188,7 @@ namespace EvnoVia.Engine.Devices.Sunyard
                         byte[] pszRecvInfoBuf = retObj.RecvData;
 
                         // Bytes 2 and 3 hold a big-endian message length.
-                        int msgLength = (int)(pszRecvInfoBuf[2] * 256 + pszRecvInfoBuf[3]);
+                        int msgLength = pszRecvInfoBuf[2] * 256 + pszRecvInfoBuf[3];
                         if (msgLength == 0)
                         {
                             // Error
@@ -355,7 +353,7 @@ namespace EvnoVia.Engine.Devices.Sunyard
             }
 
             // The first DisplayText argument is a random value from 1 to 4.
-            Vi218CommandDataMOD retObj = await Vi218Command.DisplayText((byte)(new Random().Next(4) + 1), formattedMessage.ToArray());
+            await Vi218Command.DisplayText((byte)(new Random().Next(4) + 1), formattedMessage.ToArray());
         }
 
 

@@ -13,20 +13,20 @@ namespace EvnoVia.Engine.Devices.Sunyard.SDK
         {
             List<byte> retArray = new List<byte>();
 
-            retArray.Add((byte)capdu.byCLA);
+            retArray.Add(capdu.byCLA);
             retArray.Add(capdu.byINS);
             retArray.Add(capdu.byP1);
             retArray.Add(capdu.byP2);
 
             // Big-endian Lc, e.g. { 0x01, 0x02 } means 258 data bytes.
-            int lc = (int)(capdu.byLc[0] * 256 + capdu.byLc[1]);
-            switch ((int)capdu.byCase)
+            int lc = capdu.byLc[0] * 256 + capdu.byLc[1];
+            switch (capdu.byCase)
             {
-                case ((int)CommandCaseEnum.CASE_1):
+                case CommandCaseEnum.CASE_1:
                     {
                         return retArray.ToArray();
                     }
-                case ((int)CommandCaseEnum.CASE_2):
+                case CommandCaseEnum.CASE_2:
                     {
                         for (int i = 0; i < 2; i++)
                         {
@@ -34,7 +34,7 @@ namespace EvnoVia.Engine.Devices.Sunyard.SDK
                         }
                         return retArray.ToArray();
                     }
-                case ((int)CommandCaseEnum.CASE_3):
+                case CommandCaseEnum.CASE_3:
                     {
                         for (int i = 0; i < 2; i++)
                         {
@@ -47,7 +47,7 @@ namespace EvnoVia.Engine.Devices.Sunyard.SDK
                         }
                         return retArray.ToArray();
                     }
-                case ((int)CommandCaseEnum.CASE_4):
+                case CommandCaseEnum.CASE_4:
                     {
                         for (int i = 0; i < 2; i++)
                         {

@@ -59,7 +59,7 @@ namespace EvnoVia.Engine.Devices.Sunyard.SDK
             {
                 return await FindDevicesNative();
             }
-            catch (Exception r) { }
+            catch (Exception) { }
 
             return await FindDevicesBySerivece();
         }
@@ -80,8 +80,7 @@ namespace EvnoVia.Engine.Devices.Sunyard.SDK
             if (_connected)
                 return true;
             var blueAddr = BluetoothAddress.Parse(info.Id);
-            Guid serviceClass = SerialPortServiceUuid;
-            BluetoothEndPoint ep = new BluetoothEndPoint(blueAddr, serviceClass);
+            BluetoothEndPoint ep = new BluetoothEndPoint(blueAddr, SerialPortServiceUuid);
 
             cli.Connect(ep);
             _connected = true;
@@ -166,7 +165,7 @@ namespace EvnoVia.Engine.Devices.Sunyard.SDK
                 byteList.Add((byte)(crc / 256));
                 cli.GetStream().WriteAsync(byteList.ToArray(), 0, byteList.ToArray().Length);
             }
-            catch (Exception r) { }
+            catch (Exception) { }
         }
 
         internal async static Task<byte[]> RecvData()
@@ -175,7 +174,7 @@ namespace EvnoVia.Engine.Devices.Sunyard.SDK
 
             var count = await ReadFully(receive, receive.Length);
 
-            if (count < 4)
+            if (count < receive.Length)
             {
                 return null;
             }
@@ -184,9 +183,9 @@ namespace EvnoVia.Engine.Devices.Sunyard.SDK
             // dropped, e.g. a length of 10 reads 12 and returns 10.
             int length = receive[2] + receive[3] * 256;
             receive = new byte[length + 2];
-            var count1 = await ReadFully(receive, length + 2);
+            await ReadFully(receive, length + 2);
 
-            return receive.Take<byte>(receive.Length - 2).ToArray<byte>();
+            return receive.Take(receive.Length - 2).ToArray();
         }
 
         /// <summary>

@@ -46,7 +46,7 @@ namespace EvnoVia.Engine.Devices.Sunyard.SDK
             capdu.byLc[1] = 0x10;
 
             var data = CodingHelper.HexStrToByte("FFFFFFFFFFFFFFFFFFFFFFFFFFFFFFFF");
-            Pub_DES.PubCrypt_DESECB(capdu.strData, random, 16, data, 16, 'E');
+            Pub_DES.PubCrypt_DESECB(capdu.strData, random, random.Length, data, data.Length, 'E');
 
             var cdmodel = new Vi218CommandDataMOD();
             cdmodel.SendData = APDUHelper.PackCommandAPDU(capdu);
