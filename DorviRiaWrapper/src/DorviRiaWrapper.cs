@@ -3,14 +3,13 @@ using System.Threading.Tasks;
 using DorviRia;
 
 using Cylario = DorviRia.Engine.Enums;
+using EvnoViaModels = EvnoVia.Engine.Models;
 using CylarioModels = DorviRia.Engine.Models;
 using CylarioResponse = DorviRia.Engine.Network.Rest.Models.Responses;
 using System.Runtime.InteropServices;
 
 namespace DorviRiaWrapper
 {
-    using EvnoVia = EvnoVia.Engine.Models;
-
     /// <summary>
     /// Bluetooth device model
     /// </summary>
@@ -359,7 +358,7 @@ namespace DorviRiaWrapper
     {
         protected bool started;
         protected CylaRioLogic cylario;
-        protected EvnoVia.BluetoothDeviceModel device;
+        protected EvnoViaModels.BluetoothDeviceModel device;
         protected float amount;
         protected string describe;
         protected string email;
@@ -392,7 +391,7 @@ namespace DorviRiaWrapper
         /// <param name="describe">Purchase describe</param>
         /// <param name="email">Purchase sender email</param>
         /// <param name="phone">Purchase sender phone</param>
-        public Purchase(CylaRioLogic cylario, EvnoVia.BluetoothDeviceModel device, float amount, string describe = "", string email = "", string phone = "")
+        public Purchase(CylaRioLogic cylario, EvnoViaModels.BluetoothDeviceModel device, float amount, string describe = "", string email = "", string phone = "")
         {
             this.cylario = cylario;
             this.device = device;
@@ -1083,7 +1082,7 @@ namespace DorviRiaWrapper
     public class CylaRio : ICylaRio
     {
         protected CylaRioLogic cylario;
-        protected EvnoVia.BluetoothDeviceModel[] availableDevices;
+        protected EvnoViaModels.BluetoothDeviceModel[] availableDevices;
         protected int purchaseTimeout = 30000;
         protected int cardInsertTimeout = 70000;
 
@@ -1149,7 +1148,7 @@ namespace DorviRiaWrapper
         {
             try
             {
-                Task<System.Collections.Generic.List<EvnoVia.BluetoothDeviceModel>> task = cylario.GetAvailableDevices();
+                Task<System.Collections.Generic.List<EvnoViaModels.BluetoothDeviceModel>> task = cylario.GetAvailableDevices();
                 task.Wait();
 
                 // The device list is cached here. getAvailableDevice(int) and createPurchase both
@@ -1174,11 +1173,11 @@ namespace DorviRiaWrapper
                 getAvailableDevices();
             }
 
-            EvnoVia.BluetoothDeviceModel pdevice = availableDevices[index];
+            EvnoViaModels.BluetoothDeviceModel pdevice = availableDevices[index];
             return new CylaRioDevice(pdevice.Id, pdevice.Name);
         }
         
-        protected EvnoVia.BluetoothDeviceModel getAvailableDevice(string deviceId)
+        protected EvnoViaModels.BluetoothDeviceModel getAvailableDevice(string deviceId)
         {
             if (availableDevices == null)
             {
@@ -1207,7 +1206,7 @@ namespace DorviRiaWrapper
         {
             // May be null if no cached or scanned reader has this ID. The Purchase only reports
             // that case once startPurchase runs.
-            EvnoVia.BluetoothDeviceModel pdevice = getAvailableDevice(deviceId);
+            EvnoViaModels.BluetoothDeviceModel pdevice = getAvailableDevice(deviceId);
 
             Purchase purchase = new Purchase(cylario, pdevice, amount, describe, email, phone);
             // The timeouts are copied now, so later setter calls on CylaRio affect only purchases
