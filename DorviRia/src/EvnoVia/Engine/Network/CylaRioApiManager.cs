@@ -137,9 +137,7 @@ namespace EvnoVia.Engine.Network
                 CurrentPayment.Sign = uploadSignResponse.Id;
             }
 
-            PaymentResponseModel payment = await SendPostAsync<PaymentResponseModel>("purchase", CurrentPayment, GetCancellationToken());
-
-            return payment;
+            return await SendPostAsync<PaymentResponseModel>("purchase", CurrentPayment, GetCancellationToken());
         }
 
         internal async Task<Payments> GetPayments(DateTime dateFrom, DateTime dateTo)
